@@ -1,0 +1,45 @@
+using System;
+using System.Globalization;
+using System.Xml;
+
+namespace Tallanor.Plugins.Utils
+{
+    /// <summary>
+    /// XPath queries into the blob service's listings, and readers of an entry's child elements.
+    /// </summary>
+    public static class QueryHelper
+    {
+        public const string ContainerQry = "//Containers/Container";
+        public const string BlobQry = "//Blobs/Blob";
+        public const string ComPrefixQry = "//Blobs/BlobPrefix";
+        public const string NextMarkQry = "//NextMarker";
+
+        public static string LoadChildStrVal(XmlNode Node, string ChildName, bool Required)
+        {
+            XmlNode p_Child = Node.SelectSingleNode(ChildName);
+            if (p_Child == null)
+            {
+                if (Required)
+                    throw new FormatException("The listing entry has no " + ChildName + " element");
+                return null;
+            }
+            return p_Child.InnerText;
+        }
+
+        public static DateTime? LoadChildDTVal(XmlNode Node, string ChildName, bool Required)
+        {
+            string p_Value = LoadChildStrVal(Node, ChildName, Required);
+            if (p_Value == null)
+                return null;
+            return DateTime.Parse(p_Value, CultureInfo.InvariantCulture, DateTimeStyles.AdjustToUniversal | DateTimeStyles.AssumeUniversal);
+        }
+
+        public static long? LoadChildLongVal(XmlNode Node, string ChildName, bool Required)
+        {
+            string p_Value = LoadChildStrVal(Node, ChildName, Required);
+            if (p_Value == null)
+                return null;
+            return long.Parse(p_Value, CultureInfo.InvariantCulture);
+        }
+    }
+}
