@@ -1075,10 +1075,10 @@ namespace Tallanor.Plugins.Storage
                     return new OpenReadResult(GladResult.Success, (int)ContentLength);
             }
 
-            // When fewer bytes than requested are available, the reported size is m_Length minus
-            // Offset, where m_Length was set from the response by DownloadData.
+            // When fewer bytes than requested are available, the reported size is m_Length, which
+            // DownloadData set from the response: it counts only the bytes from Offset on.
             if ((ContentLength < Length) && (ret.ResultCode == GladResult.NoEnoughData.ResultCode))
-                return new OpenReadResult(GladResult.NoEnoughData, (int)(m_Length - Offset));
+                return new OpenReadResult(GladResult.NoEnoughData, (int)m_Length);
             else if (ContentLength > Length && ret.Succeeded)
                 return new OpenReadResult(GladResult.Success, (int)ContentLength);
             else if (ContentLength == Length && ret.ResultCode == GladResult.PartialContent.ResultCode)
