@@ -60,6 +60,8 @@ namespace Tallanor.Plugins.Storage
 			m_BytesLeft = 0; m_Length = 0; m_WriteUri = null; m_BlockIds = null; m_BlockNum = 0;
 			if (m_MemStream != null)
 				m_MemStream.Close();
+			if (m_responseStream != null)
+				m_responseStream.Close();
 			return GladResult.Success;
 		}
         #endregion
@@ -201,6 +203,8 @@ namespace Tallanor.Plugins.Storage
 
             // Set up the QueryVars for the request uri.
             queryVars.Add("comp", "list");
+            if (!String.IsNullOrEmpty(fromMarker))
+                queryVars.Add("marker", fromMarker);
 
             // If ContainerName isn't set, user will list all containers
             if (ContainerName == null)
@@ -211,8 +215,6 @@ namespace Tallanor.Plugins.Storage
 
             if (!String.IsNullOrEmpty(prefix))
                 queryVars.Add("prefix", prefix);
-            if (!String.IsNullOrEmpty(fromMarker))
-                queryVars.Add("marker", fromMarker);
             if (!String.IsNullOrEmpty(delimiter))
                 queryVars.Add("delimiter", delimiter);
             queryVars.Add("maxresults", maxResults.ToString(CultureInfo.InvariantCulture));
@@ -221,8 +223,8 @@ namespace Tallanor.Plugins.Storage
         }
 
         /// <summary>
-        /// Receives one listing page of the source. More than one common prefix means the source
-        /// holds subdirectories, and the move is refused.
+        /// Receives one listing page of the source. Any common prefix means the source holds
+        /// subdirectories, and the move is refused.
         /// </summary>
         private GladResult MoveDirIfEmpty(Stream responseBody, string SrcUri, string DstUri, bool Overwrite, bool IsContainerMove)
         {
@@ -241,7 +243,7 @@ namespace Tallanor.Plugins.Storage
             XmlNodeList Prefix = xmlDoc.SelectNodes(QueryHelper.ComPrefixQry);
             // This check runs before the blob checks, so a folder with nested folders is never
             // moved here, whatever its blob count.
-            if (Prefix.Count > 1)
+            if (Prefix.Count > 0)
             {
                 return GladResult.Fail;
             }
@@ -273,7 +275,7 @@ namespace Tallanor.Plugins.Storage
                         {
                             RemoveDirectory(SrcUri);
                         }
-                        return GladResult.Success;
+                        return returnResult;
                     }
                 }
             }
@@ -285,13 +287,14 @@ namespace Tallanor.Plugins.Storage
                 {
                     RemoveDirectory(SrcUri);
                 }
-                return GladResult.Success;
+                return returnResult;
             }
             else
             {
                 return GladResult.Fail;
             }
-            return GladResult.Success;
+            // The single blob is an ordinary file, so the folder is not empty.
+            return GladResult.Fail;
         }
 
         //Remove / or \ from the string end
@@ -345,15 +348,15 @@ namespace Tallanor.Plugins.Storage
                     m_Context.AddDirectoryItem(nodeInfo, 0, VendorInfo);
                 }
             }
-            // EndDirList is called once per parsed page, not once per listing.
-            m_Context.EndDirList();
-
             XmlNode marker = xmlDoc.SelectSingleNode(QueryHelper.NextMarkQry);
             if (marker != null)
             {
                 if (marker.FirstChild != null)
                     nextMarker = marker.FirstChild.Value;
             }
+            // EndDirList is called once per listing, after its last page, the one with no marker.
+            if (String.IsNullOrEmpty(nextMarker))
+                m_Context.EndDirList();
             return nextMarker;
         }
 
@@ -434,14 +437,14 @@ namespace Tallanor.Plugins.Storage
                     m_Context.AddDirectoryItem(nodeInfo, (ulong)length.Value, VendorInfo);
                 }
             }
-            m_Context.EndDirList();
-
             XmlNode marker = xmlDoc.SelectSingleNode(QueryHelper.NextMarkQry);
             if (marker != null)
             {
                 if (marker.FirstChild != null)
                     nextMarker = marker.FirstChild.Value;
             }
+            if (String.IsNullOrEmpty(nextMarker))
+                m_Context.EndDirList();
             return nextMarker;
         }
 
@@ -535,8 +538,10 @@ namespace Tallanor.Plugins.Storage
                 {
                     TraceWriteLine("ListDirectoryWorker: Exiting after web exception");
                     nextMarker = null;
-                    // A 409 leaves listSuccessful as it was, so a conflict on the first page
-                    // returns False. Any other exception type returns an exception result at once.
+                    // A web exception on any page, such as a 409, returns False, so a listing cut
+                    // short is not reported as complete. Any other exception type returns an
+                    // exception result at once.
+                    listSuccessful = false;
                     if (wExc.Response != null && ((HttpWebResponse)wExc.Response).StatusCode == HttpStatusCode.Conflict)
                     {
                         listSuccessful = false;
@@ -768,9 +773,10 @@ namespace Tallanor.Plugins.Storage
                 return ListDirAndMoveIfEmpty(SrcUri, DstUri, Overwrite, true);
             }
 
-            if (prefix != null)
+            if (Overwrite && prefix.Contains(m_EmptyDirPlaceHolder))
             {
                 //Check if we are renaming "emptydir".  If we are, create an empty directory with new name. 
+                //Without overwrite the guarded copy below creates it, and would fail on this byte.
                 byte[] data = new byte[1];
                 data[0] = (byte)35;
                 OpenFileForWrite(DstUri, false, 0, (uint)data.Length);
@@ -979,10 +985,13 @@ namespace Tallanor.Plugins.Storage
                     m_MemStream.Close();
                     m_MemStream = new MemoryStream(originalMXSC);
                     // In the overflow case the incoming data was not buffered before the upload,
-                    // so it goes into the fresh stream now and is uploaded with a later block.
+                    // so it goes into the fresh stream now and is uploaded with a later block, or
+                    // at once, with the commit, when it holds the file's last bytes.
                     if (willOverflowMemStream)
                     {
                         m_MemStream.Write(Data, 0, (int)DataSize);
+                        if (m_BytesLeft == m_MemStream.Length)
+                            return Write(Data, 0);
                     }
                     TraceWriteLine("Write(): SUCCESSFULLY uploaded block #" + m_BlockNum.ToString());
                     returnResult = GladResult.Success;

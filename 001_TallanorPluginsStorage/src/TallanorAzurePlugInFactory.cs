@@ -119,10 +119,10 @@ namespace Tallanor.Plugins.Storage
                 }
             }
             else
-                return ht[uriFirstPart] as string;
+                repositoryPath = ht[uriFirstPart] as string;
 
-            // Returns null unless the repository path and both keys were found. The account name
-            // is not checked here.
+            // Returns null unless the repository path and both keys were found, cached or not. The
+            // account name is not checked here.
             if (repositoryPath == null || PrimaryKey == null || SecondaryKey == null)
             {
                 return null;

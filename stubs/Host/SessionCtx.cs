@@ -35,8 +35,14 @@ namespace Tallanor.Stubs
             this.VendorInfo[Info.Name] = VendorInfo;
         }
 
+        /// <summary>
+        /// How many listings have ended.
+        /// </summary>
+        public int DirListEnds { get; private set; }
+
         public void EndDirList()
         {
+            DirListEnds++;
         }
 
         public GladResult OnReadData(byte[] Data, uint DataSize)

@@ -54,10 +54,10 @@ namespace Tallanor.Tests
             m_Service.Put(Utilities.HexEncode("docs".ToCharArray()), BlobName, Data);
         }
 
-        GladResult Move(string SrcUri, string DstUri)
+        GladResult Move(string SrcUri, string DstUri, bool Overwrite = true)
         {
             m_Ctx.VendorData = Program.ListedVendorInfo(m_Factory, SrcUri);
-            return Request(h => h.Move(SrcUri, DstUri, true));
+            return Request(h => h.Move(SrcUri, DstUri, Overwrite));
         }
 
         [Fact]
@@ -81,15 +81,24 @@ namespace Tallanor.Tests
             Assert.Same(GladResult.Success, Request(h => Program.Put(h, p_Data, "/cloud/docs/big.bin")));
             Assert.Equal(p_Data, Get("/cloud/docs/big.bin", 0, 0, GladResult.Success));
             Assert.Equal(p_Data.Skip(1000).Take(5000), Get("/cloud/docs/big.bin", 1000, 5000, GladResult.PartialContent));
+
+            // Two halves: the second overflows the 128 KB buffer and holds the file's last bytes.
+            Assert.Same(GladResult.Success, Request(h => h.OpenFileForWrite("/cloud/docs/halves.bin", true, 0, 200000).Succeeded
+                && h.Write(p_Data, 100000).Succeeded ? h.Write(p_Data.Skip(100000).ToArray(), 100000) : GladResult.Fail));
+            Assert.Equal(p_Data, Get("/cloud/docs/halves.bin", 0, 0, GladResult.Success));
         }
 
         [Fact]
         public void OpenFileForRead_PastTheEndGivesNoEnoughDataWithTheBytesLeft()
         {
             PutIntoDocs("small.bin", new byte[500]);
-            OpenReadResult p_Open = OpenFileForRead("/cloud/docs/small.bin", 100, 1000);
-            Assert.Same(GladResult.NoEnoughData, p_Open.Result);
-            Assert.Equal(400, p_Open.Size);
+            // Each request releases its connection at its end, even when nothing was read.
+            for (int i = 0; i < 3; i++)
+            {
+                OpenReadResult p_Open = OpenFileForRead("/cloud/docs/small.bin", 100, 1000);
+                Assert.Same(GladResult.NoEnoughData, p_Open.Result);
+                Assert.Equal(400, p_Open.Size);
+            }
         }
 
         [Fact]
@@ -111,7 +120,7 @@ namespace Tallanor.Tests
         public void Move_MovesAFile()
         {
             PutIntoDocs("a.txt", Encoding.UTF8.GetBytes("hello"));
-            Assert.Same(GladResult.Success, Move("/cloud/docs/a.txt", "/cloud/docs/b.txt"));
+            Assert.Same(GladResult.Success, Move("/cloud/docs/a.txt", "/cloud/docs/b.txt", false));
             Assert.Matches(@"^F 5 .* b\.txt\r?\n$", List("/cloud/docs"));
         }
 
@@ -119,12 +128,27 @@ namespace Tallanor.Tests
         public void Move_RenamesAnEmptyFolderAndAnEmptyContainer()
         {
             Request(h => h.CreateDirectory("/cloud/docs/folder"));
-            Assert.Same(GladResult.Success, Move("/cloud/docs/folder", "/cloud/docs/renamed"));
+            Assert.Same(GladResult.Success, Move("/cloud/docs/folder", "/cloud/docs/renamed", false));
             Assert.Matches(@"^D 0 .* renamed\r?\n$", List("/cloud/docs"));
+            Request(h => h.CreateDirectory("/cloud/docs/other"));
+            Assert.Same(GladResult.Fail, Move("/cloud/docs/other", "/cloud/docs/renamed", false));
 
             Request(h => h.CreateDirectory("/cloud/empty"));
             Assert.Same(GladResult.Success, Move("/cloud/empty", "/cloud/moved"));
             Assert.Matches(@"^D 0 .* docs\r?\nD 0 .* moved\r?\n$", List("/cloud"));
+        }
+
+        [Fact]
+        public void Move_RefusesAFolderOrContainerThatIsNotEmpty()
+        {
+            Request(h => h.CreateDirectory("/cloud/docs/parent"));
+            Request(h => h.CreateDirectory("/cloud/docs/parent/child"));
+            Assert.Same(GladResult.Fail, Move("/cloud/docs", "/cloud/moved"));
+            Assert.Same(GladResult.Fail, Move("/cloud/docs/parent", "/cloud/docs/moved"));
+            PutIntoDocs("solo/a.txt", new byte[1]);
+            Assert.Same(GladResult.Fail, Move("/cloud/docs/solo", "/cloud/docs/moved"));
+            Assert.Matches(@"^D 0 .* parent\r?\nD 0 .* solo\r?\n$", List("/cloud/docs"));
+            Assert.Matches(@"^D 0 .* child\r?\n$", List("/cloud/docs/parent"));
         }
 
         [Fact]
@@ -135,6 +159,7 @@ namespace Tallanor.Tests
                 PutIntoDocs("f" + i.ToString("000"), new byte[1]);
             }
             Assert.Equal(300, Regex.Matches(List("/cloud/docs"), @"(?m)^F 1 .* f\d{3}\r?$").Count);
+            Assert.Equal(1, m_Ctx.DirListEnds);
         }
 
         [Fact]
@@ -143,6 +168,7 @@ namespace Tallanor.Tests
             string p_Account, p_Container, p_Blob, p_PrimaryKey, p_SecondaryKey;
             TallanorAzurePlugInFactory p_Factory = new TallanorAzurePlugInFactory();
             p_Factory.Initialize(m_VDirMgr.VDirList, m_VDirMgr);
+            Assert.Null(p_Factory.GetAzurePlugin("/nokey/docs", out p_Account, out p_Container, out p_Blob, out p_PrimaryKey, out p_SecondaryKey));
             Assert.Null(p_Factory.GetAzurePlugin("/nokey/docs", out p_Account, out p_Container, out p_Blob, out p_PrimaryKey, out p_SecondaryKey));
         }
 

@@ -64,6 +64,10 @@ namespace Tallanor.Tests
             Assert.Same(GladResult.Success, Request(h => h.Move("/files/a.txt", "/files/b.txt", false)));
             Assert.False(File.Exists(InFolder("a.txt")));
             Assert.Equal("hello", File.ReadAllText(InFolder("b.txt")));
+
+            File.WriteAllText(InFolder("c.txt"), "other");
+            Assert.Same(GladResult.Success, Request(h => h.Move("/files/c.txt", "/files/b.txt", true)));
+            Assert.Equal("other", File.ReadAllText(InFolder("b.txt")));
         }
 
         [Fact]
@@ -74,6 +78,9 @@ namespace Tallanor.Tests
             Assert.Equal(p_Data, File.ReadAllBytes(InFolder("w.bin")));
             Assert.Equal(p_Data, Get("/files/w.bin", 0, 0, GladResult.Success));
             Assert.Equal(p_Data.Skip(1000).Take(5000), Get("/files/w.bin", 1000, 5000, GladResult.PartialContent));
+
+            Assert.Same(GladResult.Success, Request(h => Program.Put(h, new byte[] { 1, 2 }, "/files/w.bin")));
+            Assert.Equal(new byte[] { 1, 2 }, File.ReadAllBytes(InFolder("w.bin")));
         }
 
         [Fact]
@@ -83,12 +90,22 @@ namespace Tallanor.Tests
             OpenReadResult p_Open = OpenFileForRead("/files/a.txt", 3, 10);
             Assert.Same(GladResult.NoEnoughData, p_Open.Result);
             Assert.Equal(2, p_Open.Size);
+
+            // Past 4 GB: the range is measured against the whole length.
+            using (FileStream p_Big = File.Create(InFolder("big.bin")))
+            {
+                p_Big.SetLength(4L * 1024 * 1024 * 1024 + 10);
+            }
+            Assert.Same(GladResult.PartialContent, OpenFileForRead("/files/big.bin", 100, 10).Result);
         }
 
         [Fact]
-        public void OpenFileForRead_FailsForAVDirWithoutAFolder()
+        public void OpenFileForRead_FailsOutsideAVDirsFolder()
         {
+            File.WriteAllText(InFolder("a.txt"), "hello");
             Assert.Same(GladResult.Fail, OpenFileForRead("/nofolder/a.txt", 0, 0).Result);
+            Assert.Same(GladResult.Fail, OpenFileForRead("/unknown/a.txt", 0, 0).Result);
+            Assert.Same(GladResult.Fail, OpenFileForRead("/files/../" + Path.GetFileName(m_Folder) + "/a.txt", 0, 0).Result);
         }
     }
 }

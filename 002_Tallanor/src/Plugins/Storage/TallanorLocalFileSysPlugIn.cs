@@ -22,7 +22,7 @@ namespace Tallanor.Plugins.Storage
 
         FileStream  m_FileStream;
 
-        UInt32 m_Length;
+        long m_Length;
 
         public TallanorLocalFileSysPlugIn(IStorageSessionCtx Context, TallanorLocalFileSysPlugInFactory Factory)
         {
@@ -146,6 +146,8 @@ namespace Tallanor.Plugins.Storage
             {
                 string p_SrcPath = m_Factory.GetPhysicalPath(SrcUri);
                 string p_DstPath = m_Factory.GetPhysicalPath(DstUri);
+                if (Overwrite && File.Exists(p_DstPath))
+                    File.Delete(p_DstPath);
                 System.IO.Directory.Move(p_SrcPath, p_DstPath);
             }
             catch (Exception e)
@@ -164,7 +166,9 @@ namespace Tallanor.Plugins.Storage
             {
                 string p_Path = m_Factory.GetPhysicalPath(Uri);
 
-                m_FileStream = new FileStream(p_Path, FileMode.OpenOrCreate, FileAccess.Write, FileShare.ReadWrite);
+                //A write from the start replaces the file; a later offset writes into it there
+                m_FileStream = new FileStream(p_Path, Offset == 0 ? FileMode.Create : FileMode.OpenOrCreate, FileAccess.Write, FileShare.ReadWrite);
+                m_FileStream.Seek(Offset, SeekOrigin.Begin);
 
                 if (m_FileStream == null)
                     return GladResult.Failed("Create stream failed");
@@ -222,7 +226,7 @@ namespace Tallanor.Plugins.Storage
                 }
 
                 //Get the actual length;
-                m_Length = (UInt32)m_FileStream.Length;
+                m_Length = m_FileStream.Length;
 
                 //Check ranged GET scenario
                 //We only support range GET if the file stream
@@ -279,17 +283,17 @@ namespace Tallanor.Plugins.Storage
             try
             {
                 byte[] p_Bytes = new byte[m_BufferSize];
-                int p_ToRead = (int)m_Length;
+                long p_ToRead = m_Length;
                 while (p_ToRead != 0)
                 {
-                    int p_ReadThis = p_ToRead;
+                    long p_ReadThis = p_ToRead;
                     int p_ReadOut = 0;
                     if (p_ReadThis > m_BufferSize)
                     {
                         p_ReadThis = m_BufferSize;
                     }
 
-                    p_ReadOut = m_FileStream.Read(p_Bytes, 0, p_ReadThis);
+                    p_ReadOut = m_FileStream.Read(p_Bytes, 0, (int)p_ReadThis);
                     if (p_ReadOut == 0)
                         break;
                     GladResult readResult = m_Context.OnReadData(p_Bytes, (UInt32)p_ReadOut);

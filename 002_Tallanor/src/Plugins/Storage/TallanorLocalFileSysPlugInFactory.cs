@@ -59,11 +59,22 @@ namespace Tallanor.Plugins.Storage
             //If there is '/' then the end part is the sub-directory/file path;
 
             IVirtualDirectory p_VDir = m_VDirMgr.GetVirtualDirectory(vDirName);
+            if (p_VDir == null)
+            {
+                return null;
+            }
 
             vDirValue = p_VDir.GetSafeCardFieldValue("{4A3C8DF8-D2E5-4b99-AF00-63D228FFF86A}");
             if (vDirValue == null)
             {
                 return null;
+            }
+
+            //A ".." segment would reach outside the vdir's folder
+            foreach (string p_Segment in p_SubPath.Split('/', '\\'))
+            {
+                if (p_Segment.Contains("..") && p_Segment.TrimEnd('.', ' ').Length == 0)
+                    return null;
             }
 
             p_Path = vDirValue;
