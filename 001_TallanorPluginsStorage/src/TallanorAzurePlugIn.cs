@@ -541,13 +541,15 @@ namespace Tallanor.Plugins.Storage
                     // A web exception on any page, such as a 409, returns False, so a listing cut
                     // short is not reported as complete. Any other exception type returns an
                     // exception result at once.
-                    listSuccessful = false;
                     if (wExc.Response != null && ((HttpWebResponse)wExc.Response).StatusCode == HttpStatusCode.Conflict)
                     {
                         listSuccessful = false;
                     }
                     else
+                    {
                         TraceWriteLine("ListDirectory: Unexpected web exception from GetResponse");
+                        listSuccessful = false;
+                    }
                 }
                 catch (Exception ex)
                 {
