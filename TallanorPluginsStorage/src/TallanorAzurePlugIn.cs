@@ -100,7 +100,7 @@ namespace Tallanor.Plugins.Storage
             
             ResourceUriComponents uriComponents;
             Uri requestUri = Utilities.CreateRequestUri(routeToBlobService, false, AccountName, containerName, prefix, timeout, nvc, out uriComponents); //returns a Uri
-            HttpWebRequest webRequest = Utilities.MakeWebRqst(requestUri, "GET", timeout);
+            HttpWebRequest webRequest = Utilities.MakeWebRequest(requestUri, "GET", timeout);
 
             if (eTagIfNoneMatch != null)
                 webRequest.Headers.Add("If-None-Match", eTagIfNoneMatch);
@@ -116,7 +116,7 @@ namespace Tallanor.Plugins.Storage
             }
 
             SharedKeyCreds Creds = new SharedKeyCreds(AccountName, Signature);
-            Creds.SignRqst(webRequest, uriComponents);
+            Creds.SignRequest(webRequest, uriComponents);
 
             try
             {
@@ -240,14 +240,14 @@ namespace Tallanor.Plugins.Storage
                 TraceWriteLine(e.ToString());
             }
 
-            XmlNodeList Prefix = xmlDoc.SelectNodes(QueryHelper.ComPrefixQry);
+            XmlNodeList Prefix = xmlDoc.SelectNodes(QueryHelper.CommonPrefixQuery);
             // This check runs before the blob checks, so a folder with nested folders is never
             // moved here, whatever its blob count.
             if (Prefix.Count > 0)
             {
                 return GladResult.Fail;
             }
-            XmlNodeList Blobs = xmlDoc.SelectNodes(QueryHelper.BlobQry);
+            XmlNodeList Blobs = xmlDoc.SelectNodes(QueryHelper.BlobQuery);
             GladResult returnResult;
             // For a container move with no blobs, the destination is created first and the source
             // is removed only if that succeeded, so a failed create leaves the source in place.
@@ -266,7 +266,7 @@ namespace Tallanor.Plugins.Storage
             {
                 foreach (XmlNode Entry in Blobs)
                 {
-                    string name = QueryHelper.LoadChildStrVal(Entry, "Name", true); ;
+                    string name = QueryHelper.LoadChildStringValue(Entry, "Name", true); ;
                     if (name.EndsWith(m_EmptyDirPlaceHolder))
                     {
                         //Move "emptydir" to destination folder
@@ -320,13 +320,13 @@ namespace Tallanor.Plugins.Storage
                 TraceWriteLine("The result of a ListContainers operation could not be parsed");
                 TraceWriteLine(e.ToString());
             }
-            XmlNodeList Containers = xmlDoc.SelectNodes(QueryHelper.ContainerQry);
+            XmlNodeList Containers = xmlDoc.SelectNodes(QueryHelper.ContainerQuery);
             foreach (XmlNode Entry in Containers)
             {
-                DateTime? lastModified = QueryHelper.LoadChildDTVal(Entry, "LastModified", false);
-                string eTag = QueryHelper.LoadChildStrVal(Entry, "Etag", false);
-                string uri = QueryHelper.LoadChildStrVal(Entry, "Url", true);
-                string name = QueryHelper.LoadChildStrVal(Entry, "Name", true);
+                DateTime? lastModified = QueryHelper.LoadChildDateTimeValue(Entry, "LastModified", false);
+                string eTag = QueryHelper.LoadChildStringValue(Entry, "Etag", false);
+                string uri = QueryHelper.LoadChildStringValue(Entry, "Url", true);
+                string name = QueryHelper.LoadChildStringValue(Entry, "Name", true);
 
                 // Only container names that change when hex-decoded are shown. Names that decode
                 // to themselves are skipped, so containers not created through this encoding stay
@@ -348,7 +348,7 @@ namespace Tallanor.Plugins.Storage
                     m_Context.AddDirectoryItem(nodeInfo, 0, VendorInfo);
                 }
             }
-            XmlNode marker = xmlDoc.SelectSingleNode(QueryHelper.NextMarkQry);
+            XmlNode marker = xmlDoc.SelectSingleNode(QueryHelper.NextMarkerQuery);
             if (marker != null)
             {
                 if (marker.FirstChild != null)
@@ -378,10 +378,10 @@ namespace Tallanor.Plugins.Storage
                 TraceWriteLine("The result of a ListBlobs operation could not be parsed");
                 TraceWriteLine(e.ToString());
             }
-            XmlNodeList Prefix = xmlDoc.SelectNodes(QueryHelper.ComPrefixQry);
+            XmlNodeList Prefix = xmlDoc.SelectNodes(QueryHelper.CommonPrefixQuery);
             foreach (XmlNode Entry in Prefix)
             {
-                string name = QueryHelper.LoadChildStrVal(Entry, "Name", false);
+                string name = QueryHelper.LoadChildStringValue(Entry, "Name", false);
                 //Remove trailing /, or \ from the name
                 name = RemoveTrailingSlash(name);
                     
@@ -401,17 +401,17 @@ namespace Tallanor.Plugins.Storage
                 m_Context.AddDirectoryItem(nodeInfo, 0, VendorInfo);
             }
 
-            XmlNodeList Blobs = xmlDoc.SelectNodes(QueryHelper.BlobQry);
+            XmlNodeList Blobs = xmlDoc.SelectNodes(QueryHelper.BlobQuery);
             foreach (XmlNode Entry in Blobs)
             {
-                DateTime? lastModified = QueryHelper.LoadChildDTVal(Entry, "LastModified", false);
-                string eTag = QueryHelper.LoadChildStrVal(Entry, "Etag", false);
-                string contentType = QueryHelper.LoadChildStrVal(Entry, "ContentType", false);
-                string contentEncoding = QueryHelper.LoadChildStrVal(Entry, "ContentEncoding", false);
-                string contentLanguage = QueryHelper.LoadChildStrVal(Entry, "ContentLanguage", false);
-                Int64? length = QueryHelper.LoadChildLongVal(Entry, "Size", false);
-                string uri = QueryHelper.LoadChildStrVal(Entry, "Url", true);
-                string name = QueryHelper.LoadChildStrVal(Entry, "Name", true);
+                DateTime? lastModified = QueryHelper.LoadChildDateTimeValue(Entry, "LastModified", false);
+                string eTag = QueryHelper.LoadChildStringValue(Entry, "Etag", false);
+                string contentType = QueryHelper.LoadChildStringValue(Entry, "ContentType", false);
+                string contentEncoding = QueryHelper.LoadChildStringValue(Entry, "ContentEncoding", false);
+                string contentLanguage = QueryHelper.LoadChildStringValue(Entry, "ContentLanguage", false);
+                Int64? length = QueryHelper.LoadChildLongValue(Entry, "Size", false);
+                string uri = QueryHelper.LoadChildStringValue(Entry, "Url", true);
+                string name = QueryHelper.LoadChildStringValue(Entry, "Name", true);
 
                 //Remove trailing /, or \ from the name
                 name = RemoveTrailingSlash(name);
@@ -437,7 +437,7 @@ namespace Tallanor.Plugins.Storage
                     m_Context.AddDirectoryItem(nodeInfo, (ulong)length.Value, VendorInfo);
                 }
             }
-            XmlNode marker = xmlDoc.SelectSingleNode(QueryHelper.NextMarkQry);
+            XmlNode marker = xmlDoc.SelectSingleNode(QueryHelper.NextMarkerQuery);
             if (marker != null)
             {
                 if (marker.FirstChild != null)
@@ -491,10 +491,10 @@ namespace Tallanor.Plugins.Storage
 
                 ResourceUriComponents uriComponents;
                 Uri requestUri = Utilities.CreateRequestUri(routeToBlobService, false, AccountName, containerName, null, timeout, queryVars, out uriComponents); //returns a Uri
-                HttpWebRequest webRequest = Utilities.MakeWebRqst(requestUri, "GET", timeout);
+                HttpWebRequest webRequest = Utilities.MakeWebRequest(requestUri, "GET", timeout);
 
                 SharedKeyCreds Creds = new SharedKeyCreds(AccountName, Signature);
-                Creds.SignRqst(webRequest, uriComponents);
+                Creds.SignRequest(webRequest, uriComponents);
 
                 TraceWriteLine("ListDirectory: Sending RequestUri: " + webRequest.RequestUri.ToString());
 
@@ -597,14 +597,14 @@ namespace Tallanor.Plugins.Storage
             // prepares request
             ResourceUriComponents uriComponents;
             Uri requestUri = Utilities.CreateRequestUri(routeToBlobService, false, AccountName, containerName, prefix, timeout, new NameValueCollection(), out uriComponents); //returns a Uri
-            HttpWebRequest webRequest = Utilities.MakeWebRqst(requestUri, "PUT", timeout);
+            HttpWebRequest webRequest = Utilities.MakeWebRequest(requestUri, "PUT", timeout);
             if (metaDataHash != null)
             {
-                Utilities.AddMetaHdrs(webRequest, metaDataHash);
+                Utilities.AddMetadataHeaders(webRequest, metaDataHash);
             }
 
             SharedKeyCreds Creds = new SharedKeyCreds(AccountName, Signature);
-            Creds.SignRqst(webRequest, uriComponents);
+            Creds.SignRequest(webRequest, uriComponents);
 
             TraceWriteLine("CreateDirectory: Sending RequestUri: " + webRequest.RequestUri.ToString());
 
@@ -675,14 +675,14 @@ namespace Tallanor.Plugins.Storage
             // prepares request
             ResourceUriComponents uriComponents;
             Uri requestUri = Utilities.CreateRequestUri(routeToBlobService, false, AccountName, containerName, prefix, timeout, new NameValueCollection(), out uriComponents); //returns a Uri
-            HttpWebRequest webRequest = Utilities.MakeWebRqst(requestUri, "DELETE", timeout);
+            HttpWebRequest webRequest = Utilities.MakeWebRequest(requestUri, "DELETE", timeout);
             if (metaDataHash != null)
             {
-                Utilities.AddMetaHdrs(webRequest, metaDataHash);
+                Utilities.AddMetadataHeaders(webRequest, metaDataHash);
             }
 
             SharedKeyCreds Creds = new SharedKeyCreds(AccountName, Signature);
-            Creds.SignRqst(webRequest, uriComponents);
+            Creds.SignRequest(webRequest, uriComponents);
 
             TraceWriteLine("RemoveDirectory: Sending RequestUri: " + webRequest.RequestUri.ToString());
 
@@ -794,10 +794,10 @@ namespace Tallanor.Plugins.Storage
             // prepares request
             ResourceUriComponents uriComponents;
             Uri requestUri = Utilities.CreateRequestUri(routeToBlobService, false, AccountName, containerName, prefix, timeout, new NameValueCollection(), out uriComponents); //returns a Uri
-            HttpWebRequest webRequest = Utilities.MakeWebRqst(requestUri, "PUT", timeout);
+            HttpWebRequest webRequest = Utilities.MakeWebRequest(requestUri, "PUT", timeout);
             if (metaDataHash != null)
             {
-                Utilities.AddMetaHdrs(webRequest, metaDataHash);
+                Utilities.AddMetadataHeaders(webRequest, metaDataHash);
             }
 
             // The locals are overwritten with the source parts here. The copy header and signing
@@ -821,7 +821,7 @@ namespace Tallanor.Plugins.Storage
                 webRequest.Headers.Add("If-None-Match", "*");
 
             SharedKeyCreds Creds = new SharedKeyCreds(AccountName, Signature);
-            Creds.SignRqst(webRequest, uriComponents);
+            Creds.SignRequest(webRequest, uriComponents);
 
             TraceWriteLine("Move: Sending RequestUri: " + webRequest.RequestUri.ToString());
 
@@ -1174,7 +1174,7 @@ namespace Tallanor.Plugins.Storage
 
             ResourceUriComponents uriComponents;
             Uri requestUri = Utilities.CreateRequestUri(routeToBlobService, false, AccountName, containerName, blobName, timeout, nvc, out uriComponents); //returns a Uri
-            HttpWebRequest webRequest = Utilities.MakeWebRqst(requestUri, "PUT", timeout);
+            HttpWebRequest webRequest = Utilities.MakeWebRequest(requestUri, "PUT", timeout);
             // ContentLength is set before GetRequestStream, because the request body size must be
             // known before the stream is opened.
             webRequest.ContentLength = length;
@@ -1185,7 +1185,7 @@ namespace Tallanor.Plugins.Storage
                 webRequest.Headers.Set("If-None-Match", "*");
 
             SharedKeyCreds Creds = new SharedKeyCreds(AccountName, Signature);
-            Creds.SignRqst(webRequest, uriComponents);
+            Creds.SignRequest(webRequest, uriComponents);
 
             bool uploadResult = false;
             try
@@ -1198,7 +1198,7 @@ namespace Tallanor.Plugins.Storage
                     // it is rewound before copying; otherwise nothing would be sent.
                     stream.Position = 0;
 
-                    Utilities.CopyStrm(stream, requestStream, length);
+                    Utilities.CopyStream(stream, requestStream, length);
 
                     using (HttpWebResponse webResponse = (HttpWebResponse)webRequest.GetResponse())
                     {

@@ -9,12 +9,12 @@ namespace Tallanor.Plugins.Utils
     /// </summary>
     public static class QueryHelper
     {
-        public const string ContainerQry = "//Containers/Container";
-        public const string BlobQry = "//Blobs/Blob";
-        public const string ComPrefixQry = "//Blobs/BlobPrefix";
-        public const string NextMarkQry = "//NextMarker";
+        public const string ContainerQuery = "//Containers/Container";
+        public const string BlobQuery = "//Blobs/Blob";
+        public const string CommonPrefixQuery = "//Blobs/BlobPrefix";
+        public const string NextMarkerQuery = "//NextMarker";
 
-        public static string LoadChildStrVal(XmlNode Node, string ChildName, bool Required)
+        public static string LoadChildStringValue(XmlNode Node, string ChildName, bool Required)
         {
             XmlNode p_Child = Node.SelectSingleNode(ChildName);
             if (p_Child == null)
@@ -26,17 +26,17 @@ namespace Tallanor.Plugins.Utils
             return p_Child.InnerText;
         }
 
-        public static DateTime? LoadChildDTVal(XmlNode Node, string ChildName, bool Required)
+        public static DateTime? LoadChildDateTimeValue(XmlNode Node, string ChildName, bool Required)
         {
-            string p_Value = LoadChildStrVal(Node, ChildName, Required);
+            string p_Value = LoadChildStringValue(Node, ChildName, Required);
             if (p_Value == null)
                 return null;
             return DateTime.Parse(p_Value, CultureInfo.InvariantCulture, DateTimeStyles.AdjustToUniversal | DateTimeStyles.AssumeUniversal);
         }
 
-        public static long? LoadChildLongVal(XmlNode Node, string ChildName, bool Required)
+        public static long? LoadChildLongValue(XmlNode Node, string ChildName, bool Required)
         {
-            string p_Value = LoadChildStrVal(Node, ChildName, Required);
+            string p_Value = LoadChildStringValue(Node, ChildName, Required);
             if (p_Value == null)
                 return null;
             return long.Parse(p_Value, CultureInfo.InvariantCulture);

@@ -22,7 +22,7 @@ namespace Tallanor.Plugins.Utils
             m_Key = Convert.FromBase64String(Base64Key);
         }
 
-        public void SignRqst(HttpWebRequest Request, ResourceUriComponents UriComponents)
+        public void SignRequest(HttpWebRequest Request, ResourceUriComponents UriComponents)
         {
             if (Request.Headers["x-ms-date"] == null)
                 Request.Headers.Add("x-ms-date", DateTime.UtcNow.ToString("R", CultureInfo.InvariantCulture));

@@ -98,7 +98,7 @@ namespace Tallanor.Plugins.Utils
             return new Uri(p_Uri.ToString());
         }
 
-        public static HttpWebRequest MakeWebRqst(Uri RequestUri, string Method, TimeSpan Timeout)
+        public static HttpWebRequest MakeWebRequest(Uri RequestUri, string Method, TimeSpan Timeout)
         {
             HttpWebRequest p_Request = (HttpWebRequest)WebRequest.Create(RequestUri);
             p_Request.Method = Method;
@@ -110,7 +110,7 @@ namespace Tallanor.Plugins.Utils
             return p_Request;
         }
 
-        public static void CopyStrm(Stream From, Stream To, long Length)
+        public static void CopyStream(Stream From, Stream To, long Length)
         {
             byte[] p_Buffer = new byte[8192];
             while (Length > 0)
@@ -123,7 +123,7 @@ namespace Tallanor.Plugins.Utils
             }
         }
 
-        public static void AddMetaHdrs(HttpWebRequest Request, NameValueCollection MetaData)
+        public static void AddMetadataHeaders(HttpWebRequest Request, NameValueCollection MetaData)
         {
             foreach (string p_Name in MetaData.AllKeys)
             {
