@@ -74,14 +74,14 @@ namespace Tallanor.Plugins.Storage
         private GladResult DownloadData(string blobName, string eTagIfNoneMatch, string eTagIfMatch, long offset, long length, 
             NameValueCollection nvc, ref bool localModified, out long ContentLength)
         {
-            string Signature = null, AccountName = null, containerUri = null;
+            string PrimaryKey = null, AccountName = null, SecondaryKey = null;
             string containerName = null, prefix = null;
             GladResult resultCode = GladResult.Fail;
 
             TraceWriteLine("DownloadData(): Entered with Uri = " + blobName);
 
             string azurePluginUri = m_Factory.GetAzurePlugin(blobName, out AccountName, out containerName,
-                out prefix, out Signature, out containerUri);
+                out prefix, out PrimaryKey, out SecondaryKey);
             System.Uri routeToBlobService = new System.Uri(azurePluginUri);
 
             // 2 minutes default timeout
@@ -115,7 +115,7 @@ namespace Tallanor.Plugins.Storage
                 webRequest.Headers.Add("x-ms-range", rangeHdr);
             }
 
-            SharedKeyCreds Creds = new SharedKeyCreds(AccountName, Signature);
+            SharedKeyCreds Creds = new SharedKeyCreds(AccountName, PrimaryKey);
             Creds.SignRequest(webRequest, uriComponents);
 
             try
@@ -451,14 +451,14 @@ namespace Tallanor.Plugins.Storage
         public GladResult ListDirectoryWorker(string Uri, string MoveUri, bool Overwrite, bool ListDirectoryAndMoveIfEmpty, bool IsContainerMove)
         {
             string containerName;
-            string Signature = null, AccountName = null, containerUri = null;
+            string PrimaryKey = null, AccountName = null, SecondaryKey = null;
             string prefix;
             string nextMarker = "";
             bool listContainers = false;
 
             TraceWriteLine("ListDirectory(): Entered with Uri = " + Uri);
             string azurePluginUri = m_Factory.GetAzurePlugin(Uri, out AccountName, out containerName,
-                out prefix, out Signature, out containerUri);
+                out prefix, out PrimaryKey, out SecondaryKey);
             System.Uri routeToBlobService = new System.Uri(azurePluginUri);
 
             // 60 seconds server timeout
@@ -493,7 +493,7 @@ namespace Tallanor.Plugins.Storage
                 Uri requestUri = Utilities.CreateRequestUri(routeToBlobService, false, AccountName, containerName, null, timeout, queryVars, out uriComponents); //returns a Uri
                 HttpWebRequest webRequest = Utilities.MakeWebRequest(requestUri, "GET", timeout);
 
-                SharedKeyCreds Creds = new SharedKeyCreds(AccountName, Signature);
+                SharedKeyCreds Creds = new SharedKeyCreds(AccountName, PrimaryKey);
                 Creds.SignRequest(webRequest, uriComponents);
 
                 TraceWriteLine("ListDirectory: Sending RequestUri: " + webRequest.RequestUri.ToString());
@@ -570,13 +570,13 @@ namespace Tallanor.Plugins.Storage
         public GladResult CreateDirectory(string Uri)
         {
             string containerName;
-            string Signature = null, AccountName = null, containerUri = null;
+            string PrimaryKey = null, AccountName = null, SecondaryKey = null;
             string prefix;
             NameValueCollection metaDataHash = null;
 
             TraceWriteLine("CreateDirectory(): Entered with Uri = " + Uri);
             string azurePluginUri = m_Factory.GetAzurePlugin(Uri, out AccountName, out containerName,
-                out prefix, out Signature, out containerUri);
+                out prefix, out PrimaryKey, out SecondaryKey);
             System.Uri routeToBlobService = new System.Uri(azurePluginUri);
 
             containerName = Utilities.HexEncode(containerName.ToCharArray());
@@ -603,7 +603,7 @@ namespace Tallanor.Plugins.Storage
                 Utilities.AddMetadataHeaders(webRequest, metaDataHash);
             }
 
-            SharedKeyCreds Creds = new SharedKeyCreds(AccountName, Signature);
+            SharedKeyCreds Creds = new SharedKeyCreds(AccountName, PrimaryKey);
             Creds.SignRequest(webRequest, uriComponents);
 
             TraceWriteLine("CreateDirectory: Sending RequestUri: " + webRequest.RequestUri.ToString());
@@ -657,13 +657,13 @@ namespace Tallanor.Plugins.Storage
         public GladResult RemoveDirectory(string Uri)
         {
             string containerName;
-            string Signature = null, AccountName = null, containerUri = null;
+            string PrimaryKey = null, AccountName = null, SecondaryKey = null;
             string prefix;
             NameValueCollection metaDataHash = null;
 
             TraceWriteLine("RemoveDirectory(): Entered with Uri = " + Uri);
             string azurePluginUri = m_Factory.GetAzurePlugin(Uri, out AccountName, out containerName,
-                out prefix, out Signature, out containerUri);
+                out prefix, out PrimaryKey, out SecondaryKey);
             System.Uri routeToBlobService = new System.Uri(azurePluginUri);
 
             containerName = Utilities.HexEncode(containerName.ToCharArray());
@@ -681,7 +681,7 @@ namespace Tallanor.Plugins.Storage
                 Utilities.AddMetadataHeaders(webRequest, metaDataHash);
             }
 
-            SharedKeyCreds Creds = new SharedKeyCreds(AccountName, Signature);
+            SharedKeyCreds Creds = new SharedKeyCreds(AccountName, PrimaryKey);
             Creds.SignRequest(webRequest, uriComponents);
 
             TraceWriteLine("RemoveDirectory: Sending RequestUri: " + webRequest.RequestUri.ToString());
@@ -752,13 +752,13 @@ namespace Tallanor.Plugins.Storage
         public GladResult Move(string SrcUri, string DstUri, bool Overwrite)
         {
             string containerName;
-            string Signature = null, AccountName = null, containerUri = null;
+            string PrimaryKey = null, AccountName = null, SecondaryKey = null;
             string prefix;
             NameValueCollection metaDataHash = null;
 
             TraceWriteLine("Move(): Entered with Uri = " + DstUri);
             string azurePluginUri = m_Factory.GetAzurePlugin(DstUri, out AccountName, out containerName,
-                out prefix, out Signature, out containerUri);
+                out prefix, out PrimaryKey, out SecondaryKey);
             System.Uri routeToBlobService = new System.Uri(azurePluginUri);
 
             if ((AccountName == null) || (containerName == null))
@@ -803,7 +803,7 @@ namespace Tallanor.Plugins.Storage
             // The locals are overwritten with the source parts here. The copy header and signing
             // below use the source account and key.
             azurePluginUri = m_Factory.GetAzurePlugin(SrcUri, out AccountName, out containerName,
-                out prefix, out Signature, out containerUri);
+                out prefix, out PrimaryKey, out SecondaryKey);
             if ((AccountName == null) || (containerName == null))
                 return GladResult.Fail;
             containerName = Utilities.HexEncode(containerName.ToCharArray());
@@ -820,7 +820,7 @@ namespace Tallanor.Plugins.Storage
             if (Overwrite == false)
                 webRequest.Headers.Add("If-None-Match", "*");
 
-            SharedKeyCreds Creds = new SharedKeyCreds(AccountName, Signature);
+            SharedKeyCreds Creds = new SharedKeyCreds(AccountName, PrimaryKey);
             Creds.SignRequest(webRequest, uriComponents);
 
             TraceWriteLine("Move: Sending RequestUri: " + webRequest.RequestUri.ToString());
@@ -970,22 +970,22 @@ namespace Tallanor.Plugins.Storage
                 m_BlockIds.Add(blockId);
 
                 // Prepare request Uri.
-                NameValueCollection nvc1 = new NameValueCollection();
-                nvc1.Add("comp", "block");
-                nvc1.Add("blockid", blockId);
+                NameValueCollection blockQueryVars = new NameValueCollection();
+                blockQueryVars.Add("comp", "block");
+                blockQueryVars.Add("blockid", blockId);
 
                 TraceWriteLine("Write(): Writing " + m_MemStream.Length.ToString() + " bytes to " + m_WriteUri + "(" + m_Length.ToString() + " bytes)");
                 
-                bool isSuccessful = UploadData(m_WriteUri, m_MemStream, m_MemStream.Length, nvc1, true);
+                bool isSuccessful = UploadData(m_WriteUri, m_MemStream, m_MemStream.Length, blockQueryVars, true);
                 if (isSuccessful)
                 {
                     //Reset the stream
                     m_BytesLeft -= (uint)m_MemStream.Length;
                     // The stream is replaced rather than rewound so that Length starts at zero
                     // again, while keeping the original capacity of MD_WRITE_BUFFER.
-                    int originalMXSC = m_MemStream.Capacity;
+                    int originalCapacity = m_MemStream.Capacity;
                     m_MemStream.Close();
-                    m_MemStream = new MemoryStream(originalMXSC);
+                    m_MemStream = new MemoryStream(originalCapacity);
                     // In the overflow case the incoming data was not buffered before the upload,
                     // so it goes into the fresh stream now and is uploaded with a later block, or
                     // at once, with the commit, when it holds the file's last bytes.
@@ -1030,10 +1030,10 @@ namespace Tallanor.Plugins.Storage
                         // the position goes back to the start; UploadData also sets Position to 0.
                         blockListStream.Position = 0;
 
-                        NameValueCollection nvc2 = new NameValueCollection();
-                        nvc2.Add("comp", "blocklist");
+                        NameValueCollection blockListQueryVars = new NameValueCollection();
+                        blockListQueryVars.Add("comp", "blocklist");
 
-                        if (UploadData(m_WriteUri, blockListStream, blockListStream.Length, nvc2, true))
+                        if (UploadData(m_WriteUri, blockListStream, blockListStream.Length, blockListQueryVars, true))
                         {
                             TraceWriteLine("Write(): SUCCESSFULLY ASSEMBLED BLOCKS FOR BLOB" + m_WriteUri);
                             m_Context.OnOperationComplete(GladResult.Success, null);
@@ -1151,13 +1151,13 @@ namespace Tallanor.Plugins.Storage
         private bool UploadData(string Uri, Stream stream, long length, NameValueCollection nvc, bool overwrite)
         {
             string containerName;
-            string Signature = null, AccountName = null, containerUri = null;
+            string PrimaryKey = null, AccountName = null, SecondaryKey = null;
             string blobName;
 
             TraceWriteLine("UploadData(): Entered with Uri = " + Uri);
 
             string azurePluginUri = m_Factory.GetAzurePlugin(Uri, out AccountName, out containerName,
-                out blobName, out Signature, out containerUri);
+                out blobName, out PrimaryKey, out SecondaryKey);
             System.Uri routeToBlobService = new System.Uri(azurePluginUri);
 
             // 5 seconds default timeout, 5 more seconds for every 8 KB
@@ -1184,7 +1184,7 @@ namespace Tallanor.Plugins.Storage
             if (!overwrite)
                 webRequest.Headers.Set("If-None-Match", "*");
 
-            SharedKeyCreds Creds = new SharedKeyCreds(AccountName, Signature);
+            SharedKeyCreds Creds = new SharedKeyCreds(AccountName, PrimaryKey);
             Creds.SignRequest(webRequest, uriComponents);
 
             bool uploadResult = false;

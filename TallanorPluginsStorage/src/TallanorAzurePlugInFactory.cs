@@ -9,7 +9,7 @@ namespace Tallanor.Plugins.Storage
     {
         IVirtualDirectoryMgr m_VDirMgr;
         //we want to cache this info in the current single session model
-        Hashtable ht;
+        Hashtable m_Cache;
 
         public object CreateNewRequestHandler(IStorageSessionCtx Ctx)
         {
@@ -20,7 +20,7 @@ namespace Tallanor.Plugins.Storage
         {
             m_VDirMgr = VDirMgr;
 
-            ht = new Hashtable();
+            m_Cache = new Hashtable();
 
 
             return GladResult.Success;
@@ -41,7 +41,7 @@ namespace Tallanor.Plugins.Storage
         /// Splits "/vdir/cont/a/b.txt" into vdir "vdir", ContainerName "cont" and BlobName
         /// "a/b.txt". With no second slash, ContainerName and BlobName stay null. The uri must not
         /// be empty, because Substring(1) throws on "". Needs Initialize to have run first, since
-        /// it creates ht and the vdir manager.
+        /// it creates m_Cache and the vdir manager.
         /// </summary>
         public string GetAzurePlugin(string uri, out string AccountName, out string ContainerName, out string BlobName, out string PrimaryKey, out string SecondaryKey)
         {
@@ -73,53 +73,53 @@ namespace Tallanor.Plugins.Storage
             // Account name and keys are cached under the field id, not per vdir, so the first vdir
             // read supplies them for every vdir. A null value is not cached and is read again on
             // the next call.
-            if (ht.ContainsKey(AccountNameField) == false)
+            if (m_Cache.ContainsKey(AccountNameField) == false)
             {
                 AccountName = virtualDir.GetSafeCardFieldValue(AccountNameField);
                 if (AccountName != null)
                 {
-                    ht[AccountNameField] = AccountName;
+                    m_Cache[AccountNameField] = AccountName;
                 }
             }
             else
-                AccountName = ht[AccountNameField] as string;
+                AccountName = m_Cache[AccountNameField] as string;
 
-            if (ht.ContainsKey(PrimaryKeyField) == false)
+            if (m_Cache.ContainsKey(PrimaryKeyField) == false)
             {
                 PrimaryKey = virtualDir.GetSafeCardFieldValue(PrimaryKeyField);
                 if (PrimaryKey != null)
                 {
-                    ht[PrimaryKeyField] = PrimaryKey;
+                    m_Cache[PrimaryKeyField] = PrimaryKey;
                 }
             }
             else
-                PrimaryKey = ht[PrimaryKeyField] as string;
+                PrimaryKey = m_Cache[PrimaryKeyField] as string;
 
 
-            if (ht.ContainsKey(SecondaryKeyField) == false)
+            if (m_Cache.ContainsKey(SecondaryKeyField) == false)
             {
                 SecondaryKey = virtualDir.GetSafeCardFieldValue(SecondaryKeyField);
                 if (SecondaryKey != null)
                 {
-                    ht[SecondaryKeyField] = SecondaryKey;
+                    m_Cache[SecondaryKeyField] = SecondaryKey;
                 }
             }
             else
-                SecondaryKey = ht[SecondaryKeyField] as string;
+                SecondaryKey = m_Cache[SecondaryKeyField] as string;
 
 
 
 
-            if (ht.ContainsKey(uriFirstPart) == false)
+            if (m_Cache.ContainsKey(uriFirstPart) == false)
             {
                 repositoryPath = virtualDir.GetSafeCardFieldValue(RepositoryPathField);
                 if (repositoryPath != null)
                 {
-                    ht[uriFirstPart] = repositoryPath;
+                    m_Cache[uriFirstPart] = repositoryPath;
                 }
             }
             else
-                repositoryPath = ht[uriFirstPart] as string;
+                repositoryPath = m_Cache[uriFirstPart] as string;
 
             // Returns null unless the repository path and both keys were found, cached or not. The
             // account name is not checked here.
