@@ -266,7 +266,7 @@ namespace Tallanor.Plugins.Storage
             {
                 foreach (XmlNode Entry in Blobs)
                 {
-                    string name = QueryHelper.LoadChildStringValue(Entry, "Name", true); ;
+                    string name = QueryHelper.LoadChildStringValue(Entry, "Name", true);
                     if (name.EndsWith(m_EmptyDirPlaceHolder))
                     {
                         //Move "emptydir" to destination folder
@@ -780,7 +780,7 @@ namespace Tallanor.Plugins.Storage
                 //Check if we are renaming "emptydir".  If we are, create an empty directory with new name. 
                 //Without overwrite the guarded copy below creates it, and would fail on this byte.
                 byte[] data = new byte[1];
-                data[0] = (byte)35;
+                data[0] = 35;
                 OpenFileForWrite(DstUri, false, 0, (uint)data.Length);
                 Write(data, (uint)data.Length);
             }
@@ -1112,17 +1112,16 @@ namespace Tallanor.Plugins.Storage
             try
             {
                 byte[] buffer = new byte[m_BufferSize];
-                var stream = m_responseStream;
 
                 // The first read is capped at m_Length, so a response smaller than the buffer is
                 // not read past its announced length.
                 if (m_Length <= m_BufferSize)
                 {
-                    count = stream.Read(buffer, 0, (int)m_Length);
+                    count = m_responseStream.Read(buffer, 0, (int)m_Length);
                 }
                 else
                 {
-                    count = stream.Read(buffer, 0, m_BufferSize);                
+                    count = m_responseStream.Read(buffer, 0, m_BufferSize);                
                 }
 
                 while (count > 0)
@@ -1130,7 +1129,7 @@ namespace Tallanor.Plugins.Storage
                     if (!m_Context.OnReadData(buffer, (uint)count).Succeeded)
                         return (GladResult.Fail);
 
-                    count = stream.Read(buffer, 0, 256);            
+                    count = m_responseStream.Read(buffer, 0, 256);            
                 }
             }
             catch (Exception exception)
@@ -1163,7 +1162,7 @@ namespace Tallanor.Plugins.Storage
             // 5 seconds default timeout, 5 more seconds for every 8 KB
             int minutes = 0;
             int seconds = 5;
-            long blockSize = 8192;
+            long blockSize = m_BufferSize;
             // The timeout grows by 5 seconds per whole 8 KB. For example, a 131072-byte block
             // gives 16 * 5 = 80 seconds, while anything under 8192 bytes gets 5 seconds.
             if (length >= blockSize)
@@ -1193,7 +1192,6 @@ namespace Tallanor.Plugins.Storage
 
                 using (Stream requestStream = webRequest.GetRequestStream())
                 {
-                    long length2 = stream.Length;
                     // The caller's stream has usually just been written to and sits at its end, so
                     // it is rewound before copying; otherwise nothing would be sent.
                     stream.Position = 0;
